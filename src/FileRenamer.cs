@@ -23,7 +23,7 @@ namespace FileRenamer
         /// C:\a becomes \\?\C:\a and \\srv\s becomes \\?\UNC\srv\s. Paths that already have the
         /// prefix are returned unchanged.
         /// </summary>
-        public static string ToLong(string p) => p.StartsWith(@"\\?\") ? p : p.StartsWith(@"\\") ? @"\\?\UNC\" + p.Substring(2) : @"\\?\" + p;
+        public static string ToLong(string p) => Path.DirectorySeparatorChar != '\\' ? p : p.StartsWith(@"\\?\") ? p : p.StartsWith(@"\\") ? @"\\?\UNC\" + p.Substring(2) : @"\\?\" + p;
         /// <summary>
         /// Test the "\\?\UNC\" form before plain "\\?\", because the second prefix also matches the
         /// first. Reversed, "\\?\UNC\srv\s" would become "UNC\srv\s". Substring(8) drops the
@@ -210,7 +210,7 @@ namespace FileRenamer
                         {
                             // Because sub is read at this point, "sub=" must come before the "add"
                             // it should affect.
-                            var r = doc.Collect(new[] { v }, k == "add" ? Dialogs.FolderChoice.Files : Dialogs.FolderChoice.Both, sub);
+                            var r = doc.Collect(new[] { v }, k == "add" ? Dialogs.FolderChoice.Files : Dialogs.FolderChoice.Itself, sub);
                             doc.Append(r.Found);
                             sb.AppendLine($"ADD {k} found={r.Found.Count} skipped={r.Skipped.Count} total={doc.Items.Count}");
                             foreach (var s in r.Skipped) sb.AppendLine("ADDSKIP\t" + s.Replace("\n", " | "));
