@@ -61,6 +61,8 @@ namespace FileRenamer
         public void Demo(string[] paths, Dialogs.FolderChoice choice, Action<Doc> after)
         {
             doc.Append(doc.Collect(paths, choice, settings.Sub).Found);
+            if (settings.Sort == 2) doc.LoadTakenAsync().Wait();
+            doc.Sort(settings.Sort);   // 넣기처럼 빈 목록은 고른 순서로
             after(doc);
             Recalc();
         }
@@ -256,14 +258,24 @@ namespace FileRenamer
             stop.Visible = stoppable;
             status.Text = what + "…";
             var c = cts = new CancellationTokenSource();
-            var p = new Progress<int>(n => { if (cts == c) status.Text = what + "… " + n.ToString("N0") + "개"; });
-            try { return await Task.Run(() => f(c.Token, p)); }
+            // 일하는 쪽은 센 개수만 적고, 안내 줄은 타이머가 고친다 (개수마다 화면에 보내면 그리기가 밀린다)
+            var n = new Count();
+            var tm = new System.Windows.Forms.Timer { Interval = 200, Enabled = true };
+            tm.Tick += (s, e) => status.Text = what + "… " + n.N.ToString("N0") + "개";
+            try { return await Task.Run(() => f(c.Token, n)); }
             finally
             {
+                tm.Dispose();
                 cts = null;
                 Ready(false);
                 status.Text = "";
             }
+        }
+
+        sealed class Count : IProgress<int>
+        {
+            public volatile int N;
+            public void Report(int v) { N = v; }
         }
 
         // ---- 넣기
