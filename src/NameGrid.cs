@@ -358,8 +358,8 @@ internal class NameGrid : DataGridView
         // typed over.
         tb.Text = it.NewStem ?? it.Stem;
         // One label is created and reused for every edit. It is re-parented into whichever text
-        // box is current.
-        extLabel ??= new Label
+        // box is current, and made anew when a text box was disposed with it (Mono's grid does).
+        if (extLabel is null || extLabel.IsDisposed) extLabel = new Label
         {
             AutoSize = true, ForeColor = Grey, BackColor = Color.White, Dock = DockStyle.Right,
             Font = Ui.Font, Padding = new(0, 0, 2, 0), Cursor = Cursors.IBeam,
