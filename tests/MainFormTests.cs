@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using Xunit;
@@ -24,8 +27,8 @@ namespace FileRenamer.Tests
             Environment.SetEnvironmentVariable("KESTREL_UPDATE_URL", "");
         }
 
-        /// <summary>Shows the window and runs its messages until the new-name column reads want (or 30 s pass).</summary>
-        static void Shows(MainForm f, params string[] want)
+        /// <summary>Shows the window and runs its messages until done() (or 30 s pass), then closes it.</summary>
+        static void Pump(MainForm f, Func<bool> done)
         {
             // The window's awaits come back to this thread, as under Application.Run.
             var old = SynchronizationContext.Current;
@@ -33,19 +36,21 @@ namespace FileRenamer.Tests
             try
             {
                 f.Show();
-                string[] got = null;
-                for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 30 && !want.SequenceEqual(got ?? new string[0]); Thread.Sleep(20))
-                {
-                    Application.DoEvents();
-                    got = Enumerable.Range(0, f.Grid.RowCount).Select(i => f.Grid[NameGrid.ColNew, i].Value as string).ToArray();
-                }
-                Assert.Equal(want, got);
+                for (var sw = Stopwatch.StartNew(); sw.Elapsed.TotalSeconds < 30 && !done(); Thread.Sleep(20)) Application.DoEvents();
             }
             finally
             {
                 f.Close();
                 SynchronizationContext.SetSynchronizationContext(old);
             }
+        }
+
+        /// <summary>The new-name column reads want.</summary>
+        static void Shows(MainForm f, params string[] want)
+        {
+            string[] got = null;
+            Pump(f, () => want.SequenceEqual(got = Enumerable.Range(0, f.Grid.RowCount).Select(i => f.Grid[NameGrid.ColNew, i].Value as string).ToArray()));
+            Assert.Equal(want, got);
         }
 
         [Fact]
@@ -72,6 +77,37 @@ namespace FileRenamer.Tests
                 Shows(f, "a.txt", "고침.txt");
             }
         }
+
+        [Fact]
+        public void UpdateCheckShowsTheNewVersionLink()
+        {
+            using (var server = new HttpListener())
+            {
+                int port = new Random().Next(20000, 40000);
+                server.Prefixes.Add($"http://127.0.0.1:{port}/");
+                server.Start();
+                server.BeginGetContext(a =>
+                {
+                    var c = server.EndGetContext(a);
+                    byte[] b = Encoding.UTF8.GetBytes("{\"pdftojpg\": \"9.0\", \"renamer\": \"1.0.10.0\"}");
+                    c.Response.OutputStream.Write(b, 0, b.Length);
+                    c.Response.Close();
+                }, null);
+                Environment.SetEnvironmentVariable("KESTREL_UPDATE_URL", $"http://127.0.0.1:{port}/version.json");
+                try
+                {
+                    using (var f = new MainForm(new Settings(), null))
+                    {
+                        bool link = false;
+                        Pump(f, () => link = Links(f).Any(l => l.Visible && l.Text == "새 버전"));
+                        Assert.True(link);
+                    }
+                }
+                finally { Environment.SetEnvironmentVariable("KESTREL_UPDATE_URL", ""); }
+            }
+        }
+
+        static IEnumerable<LinkLabel> Links(Control c) => c.Controls.OfType<LinkLabel>().Concat(c.Controls.Cast<Control>().SelectMany(Links));
 
         [Fact]
         public void DemoLeavesAPictureOfTheWindow()
