@@ -206,7 +206,7 @@ namespace FileRenamer
                 else if (e.NewName == e.Name) { e.State = RowState.Same; e.Note = "그대로"; }
                 else if ((why = Invalid(e)) != null) { e.State = RowState.Invalid; e.Note = why; }
                 else if (targets[to] > 1 || !e.NewName.Equals(e.Name, StringComparison.OrdinalIgnoreCase) && !leaving.Contains(to)
-                    && (File.Exists(Paths.ToLong(to)) || Directory.Exists(Paths.ToLong(to))))
+                    && Renamer.Exists(to))
                 { e.State = RowState.Conflict; e.Note = "같은 이름이 겹칩니다"; }
                 else if (e.Edit != null) { e.State = RowState.Edited; e.Note = "직접 고침"; }
                 else { e.State = RowState.Changed; e.Note = "바뀜"; }
@@ -293,11 +293,13 @@ namespace FileRenamer
 
         public int EditedCount => Items.Count(e => e.State == RowState.Edited);
 
-        /// <summary>규칙을 끄면 그 규칙으로 읽어 둔 것을 버린다 (날짜: 찍은 때는 다시 켤 때 새로 읽음)</summary>
+        /// <summary>
+        /// 규칙을 끄면 그 규칙으로 읽어 둔 것을 버린다 (날짜: 찍은 때는 다시 켤 때 새로 읽음).
+        /// 새 이름은 부른 쪽이 다시 계산한다 (규칙을 끈 뒤 Recompute).
+        /// </summary>
         public void RuleOff(RuleId id)
         {
             if (id == RuleId.Date) foreach (var e in Items) e.Taken = null;
-            Recompute();
         }
 
         // ---- 글자 파일 ----

@@ -102,7 +102,7 @@ namespace FileRenamer
             return r;
         }
 
-        static bool Exists(string p) => File.Exists(Paths.ToLong(p)) || Directory.Exists(Paths.ToLong(p));
+        public static bool Exists(string p) => File.Exists(Paths.ToLong(p)) || Directory.Exists(Paths.ToLong(p));
 
         static void Go(string a, string b, bool dir)
         {
