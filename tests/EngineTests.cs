@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -62,10 +61,7 @@ namespace FileRenamer.Tests
             // 옮기기 전 자리의 exe가 바로 가기를 만듦
             Directory.CreateDirectory(moved);
             foreach (var f in new[] { "FileRenamer.exe", "MetadataExtractor.dll", "XmpCore.dll" }) File.Copy(Path.Combine(bin, f), Path.Combine(moved, f));
-            var psi = new ProcessStartInfo("mono", $"\"{Path.Combine(moved, "FileRenamer.exe")}\" --test start=register") { UseShellExecute = false };
-            psi.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(dir, ".config");
-            psi.EnvironmentVariables["XDG_DATA_HOME"] = Path.Combine(dir, ".data");
-            using (var p = Process.Start(psi)) p.WaitForExit();
+            using (var p = Run.StartExe(Path.Combine(moved, "FileRenamer.exe"), dir, "--test", "start=register")) p.WaitForExit();
             Assert.False(File.Exists(old));
 
             string link = Path.Combine(programs, "Kestrel File Renamer.lnk");

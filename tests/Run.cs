@@ -31,9 +31,12 @@ namespace FileRenamer.Tests
             return p;
         }
 
-        public static Process Start(string dir, params string[] args)
+        public static Process Start(string dir, params string[] args) => StartExe(Exe, dir, args);
+
+        /// <summary>As Start, with another copy of the exe.</summary>
+        public static Process StartExe(string exe, string dir, params string[] args)
         {
-            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { Exe }.Concat(args).Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
+            var psi = new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
             {
                 UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true,
             };
