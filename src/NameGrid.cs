@@ -498,13 +498,13 @@ internal class NameGrid : DataGridView
         {
             int i = sel[0];
             if (i == 0) return;   // 첫 줄에는 채울 위 칸이 없다
-            Doc!.SetEdits(new[] { (At(i)!, At(i - 1)!.NewStem) });
+            Doc!.SetEdits(new[] { (At(i)!, At(i - 1)!.NewStem ?? At(i - 1)!.Stem) });
         }
         else
         {
             // The selection is sorted, so sel[0] is the top row. Its stem is copied into every
             // other selected row.
-            string src = At(sel[0])!.NewStem;   // 맨 위 줄의 값을 나머지 줄에 넣는다
+            string src = At(sel[0])!.NewStem ?? At(sel[0])!.Stem;   // 맨 위 줄의 값을 나머지 줄에 넣는다
             Doc!.SetEdits(sel.Skip(1).Select(i => (At(i)!, src)));
         }
         Hint?.Invoke("위 칸 복사(Ctrl+D)");
@@ -519,7 +519,7 @@ internal class NameGrid : DataGridView
         {
             // Joining with CRLF puts one name per row when pasted into a spreadsheet. A locked
             // clipboard fails silently, with no hint.
-            Clipboard.SetText(string.Join("\r\n", rows.Select(i => At(i)!.NewName)));
+            Clipboard.SetText(string.Join("\r\n", rows.Select(i => At(i)!.NewName ?? At(i)!.Name)));
             Hint?.Invoke($"변경될 이름 {rows.Count}개 복사");
         }
         catch { }
